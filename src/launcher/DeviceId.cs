@@ -1,5 +1,5 @@
-using implement.Log;
-using implement.Registry;
+using Launcher.Implement.Log;
+using Launcher.Luancher.Registry;
 using System;
 using System.Linq;
 using System.Management;

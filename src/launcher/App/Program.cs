@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Launcher.Networking;
 using Launcher.App.Event;
 using Launcher.Networking.ApiConf;
@@ -25,7 +26,7 @@ namespace Launcher.App
         /// <summary>
         /// App 런처 상태 제어 인터페이스
         /// </summary>
-        public readonly PatchProgressEventController Control = new PatchProgressEventController();
+        public readonly ProgressEventController Control = new ProgressEventController();
 
         /// <summary>
         /// 실행 파일을 이미 실행했는지 여부
@@ -225,7 +226,7 @@ namespace Launcher.App
             catch (Exception e)
             {
                 Control.NotifyStateChange(this, LauncherState.CaughtException);
-                Control.NotifyStateMessage(this, e.Message);
+                Control.NotifyMessageBox(this, e.Message, MessageBoxIcon.Error);
             }
         }
 
@@ -367,7 +368,7 @@ namespace Launcher.App
         private static bool TryGetRemoteScheme(string akamaiUrl, string hash, out Scheme remoteScheme)
         {
             remoteScheme = null;
-            var schemeUrl = akamaiUrl + hash + "/scheme.json.gz";
+            var schemeUrl = $"{akamaiUrl}/{hash}/scheme.json.gz";
             if (!Downloader.Run(schemeUrl, false, out var schemeData, null))
                 return Logger.LogError("download failed! url:" + schemeUrl);
 
@@ -416,6 +417,43 @@ namespace Launcher.App
                 e.TotalBytesToReceive);
 
             Control.NotifyProgressChanged(this, e.ProgressPercentage);
+        }
+    }
+
+    public static class Program
+    {
+        /// <summary>
+        /// Shows the pass's state and progress in a window while App runs it on the thread pool.
+        /// </summary>
+        [STAThread]
+        public static void Main()
+        {
+            Application.EnableVisualStyles();
+
+            var app = new App();
+            var form = new Form { Text = "AlraNo", Width = 420, Height = 120, FormBorderStyle = FormBorderStyle.FixedDialog };
+            var state = new Label { Dock = DockStyle.Top, Text = app.Control.RecentState.ToString() };
+            var progress = new ProgressBar { Dock = DockStyle.Bottom };
+            form.Controls.Add(state);
+            form.Controls.Add(progress);
+
+            app.Control.StateChanged += (sender, e) =>
+            {
+                state.Text = e.State.ToString();
+                if (e.State == LauncherState.MinimizeApp)
+                    form.WindowState = FormWindowState.Minimized;
+                else if (e.State == LauncherState.ProcessCompleted)
+                    form.Close();
+            };
+            app.Control.ProgressChanged += (sender, e) => progress.Value = Math.Max(0, Math.Min(100, (int)e.Ratio));
+            app.Control.MessageBox += (sender, e) => MessageBox.Show(form, e.Message, form.Text, MessageBoxButtons.OK, e.Icon);
+
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (sender, e) => app.Control.InvokeAll();
+            timer.Start();
+
+            ThreadPool.QueueUserWorkItem(app.Run);
+            Application.Run(form);
         }
     }
 }

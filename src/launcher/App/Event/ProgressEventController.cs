@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Windows.Forms;
 
-namespace launcher.App.Event
+namespace Launcher.App.Event
 {
     public delegate void MessageBoxEventHandler(object sender, MessageBoxEventArgs state);
     public delegate void StateChangeHandler(object sender, StateChangeEventArgs state);
