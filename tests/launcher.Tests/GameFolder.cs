@@ -44,7 +44,15 @@ namespace Launcher.Tests
                 _running.Add(new UpdateServer(port, Path.Combine(_servers, folder), version, vCheck, vCheckUrl2));
         }
 
-        public static void Write(string path, string content)
+        /// <summary>
+        /// Writes a file into the game folder.
+        /// </summary>
+        public static void Local(string file, string content)
+        {
+            Write(Path.Combine(Root, file), content);
+        }
+
+        private static void Write(string path, string content)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, content);
@@ -59,9 +67,10 @@ namespace Launcher.Tests
         /// <summary>
         /// Runs one update pass as the program does, then the notices it queued.
         /// </summary>
-        public LauncherState RunPass()
+        public LauncherState RunPass(Action<App.App> subscribe = null)
         {
             var app = new App.App();
+            subscribe?.Invoke(app);
             app.Control.StateChanged += (sender, e) => States.Add(e.State);
             app.Control.ProgressChanged += (sender, e) => Progress.Add(e.Ratio);
             app.Run(null);

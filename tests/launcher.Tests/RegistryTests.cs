@@ -38,7 +38,7 @@ namespace Launcher.Tests
                 {
                     game.ServerFile("v1", "Data/a.txt", "a");
                     game.Serve("v1", "1.0.0", new[] { 18611, 18613 });
-                    GameFolder.Write(Path.Combine(GameFolder.Root, "scheme.json"), "{\"files\":[]}");
+                    GameFolder.Local("scheme.json", "{\"files\":[]}");
 
                     Assert.Equal(LauncherState.ProcessCompleted, game.RunPass());
                     Assert.DoesNotContain(LauncherState.Downloading, game.States);

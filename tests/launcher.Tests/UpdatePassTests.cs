@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Launcher.App.Event;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -40,8 +42,8 @@ namespace Launcher.Tests
                 game.ServerFile("v1.1", "Data/a.txt", "new a");
                 game.ServerFile("v1.1", "New/b.txt", "b");
                 game.Serve("v1.1", "1.1.0", First);
-                GameFolder.Write(Path.Combine(GameFolder.Root, "Data", "a.txt"), "old a");
-                GameFolder.Write(Path.Combine(GameFolder.Root, "scheme.json"), OldScheme);
+                GameFolder.Local("Data/a.txt", "old a");
+                GameFolder.Local("scheme.json", OldScheme);
 
                 Assert.Equal(LauncherState.ProcessCompleted, game.RunPass());
                 Assert.Contains(LauncherState.Downloading, game.States);
@@ -61,13 +63,29 @@ namespace Launcher.Tests
             {
                 game.ServerFile("v1", "Data/a.txt", "a");
                 game.Serve("v1", "1.0.0", First);
-                GameFolder.Write(Path.Combine(GameFolder.Root, "Data", "a.txt"), "a");
-                GameFolder.Write(Path.Combine(GameFolder.Root, "scheme.json"), OldScheme);
+                GameFolder.Local("Data/a.txt", "a");
+                GameFolder.Local("scheme.json", OldScheme);
 
                 Assert.Equal(LauncherState.ProcessCompleted, game.RunPass());
                 Assert.DoesNotContain(LauncherState.Downloading, game.States);
                 Assert.NotNull(GameFolder.GameArguments());
                 Assert.False((bool)Settings["CheckFiles"]);
+            }
+        }
+
+        [Fact]
+        public void AnExceptionInThePass_PutsItsMessageBeforeTheUser()
+        {
+            using (var game = new GameFolder())
+            {
+                var messages = new List<MessageBoxEventArgs>();
+                game.ServerFile("v1.1", "Data/a.txt", "new a");
+                game.Serve("v1.1", "1.1.0", First);
+                GameFolder.Local("tmp", "a file where the pass unpacks into a folder");
+
+                Assert.Equal(LauncherState.CaughtException, game.RunPass(app => app.Control.MessageBox += (sender, e) => messages.Add(e)));
+                Assert.Equal(MessageBoxIcon.Error, Assert.Single(messages).Icon);
+                Assert.False(string.IsNullOrEmpty(messages[0].Message));
             }
         }
 
@@ -78,9 +96,9 @@ namespace Launcher.Tests
             {
                 game.ServerFile("v1", "Data/a.txt", "a");
                 game.Serve("v1", "1.0.0", First);
-                GameFolder.Write(Path.Combine(GameFolder.Root, "Data", "a.txt"), "a");
-                GameFolder.Write(Path.Combine(GameFolder.Root, "old.txt"), "old");
-                GameFolder.Write(Path.Combine(GameFolder.Root, "scheme.json"), OldScheme.Replace("]}", ",{\"directory\":\"\",\"file\":\"old.txt\",\"hash\":\"\"}]}"));
+                GameFolder.Local("Data/a.txt", "a");
+                GameFolder.Local("old.txt", "old");
+                GameFolder.Local("scheme.json", OldScheme.Replace("]}", ",{\"directory\":\"\",\"file\":\"old.txt\",\"hash\":\"\"}]}"));
 
                 Assert.Equal(LauncherState.ProcessCompleted, game.RunPass());
                 Assert.False(File.Exists(Path.Combine(GameFolder.Root, "old.txt")));
@@ -96,8 +114,8 @@ namespace Launcher.Tests
                 game.ServerFile("v1", "Data/a.txt", "a");
                 game.ServerFile("v1", "Data/c.txt", "c");
                 game.Serve("v1", "1.0.0", First);
-                GameFolder.Write(Path.Combine(GameFolder.Root, "Data", "a.txt"), "changed");
-                GameFolder.Write(Path.Combine(GameFolder.Root, "scheme.json"), OldScheme);
+                GameFolder.Local("Data/a.txt", "changed");
+                GameFolder.Local("scheme.json", OldScheme);
 
                 Assert.Equal(LauncherState.ProcessCompleted, game.RunPass());
                 Assert.DoesNotContain(LauncherState.Downloading, game.States);
@@ -148,7 +166,7 @@ namespace Launcher.Tests
                 game.Serve("v1", "1.0.0", new[] { 18611 }, "1.0.0", "http://127.0.0.1:18615/p22");
                 game.ServerFile("v2", "Data/a.txt", "from url2");
                 game.Serve("v2", "2.0.0", new[] { 18615, 18613 });
-                GameFolder.Write(Path.Combine(GameFolder.Root, "scheme.json"), OldScheme);
+                GameFolder.Local("scheme.json", OldScheme);
 
                 Assert.Equal(LauncherState.ProcessCompleted, game.RunPass());
                 Assert.Equal("from url2", GameFolder.Read("Data/a.txt"));
