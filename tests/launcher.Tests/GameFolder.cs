@@ -91,6 +91,10 @@ namespace Launcher.Tests
 
         public void Dispose()
         {
+            // A pass that got as far as MinimizeApp or ProcessCompleted started the game's stand-in:
+            // its file is awaited, so that it cannot appear in the next test's folder.
+            if (States.Contains(LauncherState.MinimizeApp) || States.Contains(LauncherState.ProcessCompleted))
+                GameArguments();
             _running.ForEach(server => server.Dispose());
             if (Directory.Exists(_servers))
                 Directory.Delete(_servers, true);
