@@ -77,17 +77,17 @@ namespace Launcher.Implement
         {
             try
             {
-                var users = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+                var rule = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), FileSystemRights.Modify, AccessControlType.Allow);
                 foreach (var directory in root.GetDirectories("*", SearchOption.AllDirectories).Prepend(root))
                 {
                     var security = directory.GetAccessControl();
-                    security.AddAccessRule(new FileSystemAccessRule(users, FileSystemRights.Modify, AccessControlType.Allow));
+                    security.AddAccessRule(rule);
                     directory.SetAccessControl(security);
 
                     foreach (var file in directory.GetFiles())
                     {
                         var fileSecurity = file.GetAccessControl();
-                        fileSecurity.AddAccessRule(new FileSystemAccessRule(users, FileSystemRights.Modify, AccessControlType.Allow));
+                        fileSecurity.AddAccessRule(rule);
                         file.SetAccessControl(fileSecurity);
                     }
                 }
