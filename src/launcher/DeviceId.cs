@@ -75,18 +75,20 @@ namespace launcher
                 // The order is board, firmware, OS, and changing it changes every resulting hash.
                 // If every serial is empty, the hash of empty input is still returned.
                 uid = board + bios + os;
-                SHA1 sha1 = SHA1.Create();
-                // Each byte becomes two lowercase hex digits, so the 20-byte SHA1 gives a
-                // 40-character string; for example, byte 0x0A becomes "0a".
-                deviceUniqueIdentifier = string.Join("", sha1.ComputeHash(Encoding.UTF8.GetBytes(uid)).Select<byte, string>(b => b.ToString("x2")));
+                using (SHA1 sha1 = SHA1.Create())
+                {
+                    // Each byte becomes two lowercase hex digits, so the 20-byte SHA1 gives a
+                    // 40-character string; for example, byte 0x0A becomes "0a".
+                    deviceUniqueIdentifier = string.Join("", sha1.ComputeHash(Encoding.UTF8.GetBytes(uid)).Select<byte, string>(b => b.ToString("x2")));
+                }
             }
             catch (Exception ex)
             {
                 Logger.LogException(ex, "GetDeviceUniqueIdentifier_Create", 80);
+                // A query or the hashing failed: the caller gets the error, not an empty identifier.
+                throw;
             }
 
-            // This is empty when any query or the hashing throws, because the error is only
-            // logged.
             return deviceUniqueIdentifier;
         }
     }
