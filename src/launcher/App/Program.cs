@@ -130,13 +130,13 @@ namespace Launcher.App
                     var tempRoot = Util.InitTempDirectory(root.FullName, DirNameTmp);
                     var tempRootGzip = Util.InitTempDirectory(root.FullName, DirNameTmpComp);
 
-                    var torrentUrl = $"{Domains.Akamai.Update}/{pcUpdateInfo.hash}/{file}.zip";
+                    var zipUrl = $"{Domains.Akamai.Update}/{pcUpdateInfo.hash}/{file}.zip";
 
                     // zip 파일을 다운로드한다
                     var downloadPath = Path.Combine(tempRootGzip, file + ".zip");
-                    if (!Downloader.Run(torrentUrl, downloadPath, OnDownloadProgressChanged))
+                    if (!Downloader.Run(zipUrl, downloadPath, OnDownloadProgressChanged))
                     {
-                        Logger.LogError("download failed. " + torrentUrl);
+                        Logger.LogError("download failed. " + zipUrl);
 
                         Control.NotifyStateChange(this, LauncherState.DownloadingFailed);
                         return;
@@ -146,7 +146,7 @@ namespace Launcher.App
 
                     if (!CompressionUtils.TryDecompress(downloadPath, tempRoot, out var decompressedFiles))
                     {
-                        Logger.LogError("decompress zip failed. " + torrentUrl);
+                        Logger.LogError("decompress zip failed. " + zipUrl);
 
                         Control.NotifyStateChange(this, LauncherState.DecompressFilesFailed);
                         return;
