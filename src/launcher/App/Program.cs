@@ -206,11 +206,11 @@ namespace Launcher.App
                 }
 
                 // local scheme과 remote scheme
-                TryGetDeleteFiles(root, localScheme, remoteScheme, out var renameFiles);
+                TryGetDeleteFiles(root, localScheme, remoteScheme, out var deleteFiles);
 
-                foreach (string renameFile in renameFiles)
+                foreach (string deleteFile in deleteFiles)
                 {
-                    Util.TryDeleteFile(renameFile);
+                    Util.TryDeleteFile(deleteFile);
                 }
 
                 // 무결성 재확인
@@ -281,9 +281,9 @@ namespace Launcher.App
             return Util.TryDeleteFile(pathSource);
         }
 
-        private static bool TryGetDeleteFiles(DirectoryInfo root, Scheme localScheme, Scheme remoteScheme, out SortedSet<string> missingFiles)
+        private static bool TryGetDeleteFiles(DirectoryInfo root, Scheme localScheme, Scheme remoteScheme, out SortedSet<string> deleteFiles)
         {
-            missingFiles = new SortedSet<string>();
+            deleteFiles = new SortedSet<string>();
 
             if (localScheme == null || remoteScheme == null)
                 return true;
@@ -301,12 +301,12 @@ namespace Launcher.App
                         continue;
                     }
 
-                    missingFiles.Add(localPath);
+                    deleteFiles.Add(localPath);
                 }
 
                 foreach (var fileInfo in remoteScheme.files)
                 {
-                    missingFiles.Remove(Path.Combine(rootPath, fileInfo.directory, fileInfo.file));
+                    deleteFiles.Remove(Path.Combine(rootPath, fileInfo.directory, fileInfo.file));
                 }
             }
             catch (Exception e)
