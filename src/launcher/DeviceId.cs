@@ -79,7 +79,7 @@ namespace launcher
                 {
                     // Each byte becomes two lowercase hex digits, so the 20-byte SHA1 gives a
                     // 40-character string; for example, byte 0x0A becomes "0a".
-                    deviceUniqueIdentifier = string.Join("", sha1.ComputeHash(Encoding.UTF8.GetBytes(uid)).Select<byte, string>(b => b.ToString("x2")));
+                    deviceUniqueIdentifier = string.Join("", sha1.ComputeHash(Encoding.UTF8.GetBytes(uid)).Select(b => b.ToString("x2")));
                 }
             }
             catch (Exception ex)
